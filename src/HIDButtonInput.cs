@@ -1,0 +1,221 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+
+namespace daldenia
+{
+    public class HIDButtonInput
+    {
+        /// <summary>
+        /// HidP_ functions report success with this status rather than zero.
+        /// </summary>
+        private const uint HIDP_STATUS_SUCCESS = 0x00110000;
+
+        [DllImport("User32.dll", SetLastError=true)]
+        static extern bool RegisterRawInputDevices([MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] RawInputDevice[] pRawInputDevices, Int32 uiNumDevices, Int32 cbSize);
+
+        [DllImport("User32.dll", SetLastError=true)]
+        static extern int GetRawInputData(IntPtr hRawInput, RawInputCommand uiCommand, IntPtr pData, ref int pcbSize, int cbSizeHeader);
+
+        [DllImport("User32.dll", SetLastError=true)]
+        static extern int GetRawInputData(IntPtr hRawInput, RawInputCommand uiCommand, byte[] pData, ref int pcbSize, int cbSizeHeader);
+
+        [DllImport("User32.dll", SetLastError=true)]
+        static extern uint GetRawInputDeviceInfo(IntPtr deviceHandle, RIDICommand command, byte[] data, ref int dataSize);
+
+        [DllImport("User32.dll", SetLastError=true)]
+        static extern uint GetRawInputDeviceInfo(IntPtr deviceHandle, RIDICommand command, IntPtr data, ref int dataSize);
+
+        [DllImport("User32.dll", SetLastError=true)]
+        static extern uint GetRawInputDeviceInfo(IntPtr deviceHandle, RIDICommand command, ref DeviceInfo data, ref int dataSize);
+
+        [DllImport("hid.dll", SetLastError = true)]
+        static extern int HidP_GetUsages(
+            HIDReportType ReportType, UInt16 UsagePage, UInt16 LinkCollection, UInt16[] UsageList,
+            ref Int32 UsageLength, byte[] PreparsedData, byte[] Report, Int32 ReportLength);
+
+        [DllImport("hid.dll", SetLastError = true)]
+        static extern uint HidP_MaxUsageListLength(
+            HIDReportType ReportType, UInt16 UsagePage, byte[] PreparsedData);
+
+        private struct HIDUsage
+        {
+            public HIDUsage(UInt16 up, UInt16 u)
+            {
+                UsagePage = up;
+                Usage = u;
+            }
+            public UInt16 UsagePage;
+            public UInt16 Usage;
+        }
+
+        [StructLayout(LayoutKind.Explicit)]
+        struct DeviceInfo
+        {
+            [FieldOffset(0)]
+            public Int32 Size;
+            [FieldOffset(4)]
+            public RawInputType Type;
+            [FieldOffset(8)]
+            public DeviceInfoHID HIDInfo;
+        }
+
+        struct DeviceInfoHID
+        {
+            public UInt32 VendorID;
+            public UInt32 ProductID;
+            public UInt32 VersionNumber;
+            // Top level collection UsagePage and Usage
+            public UInt16 UsagePage;
+            public UInt16 Usage;
+        }
+
+        /// <summary>
+        /// Declaration order yields 0, 1, 2, the numbering hid.dll expects; do not reorder.
+        /// </summary>
+        enum HIDReportType
+        {
+            Input,
+            Output,
+            Future
+        }
+
+        enum RIDICommand
+        {
+            PreparsedData  = 0x20000005,
+            DeviceName     = 0x20000007,
+            DeviceInfo     = 0x2000000b,
+        }
+
+        [StructLayout(LayoutKind.Explicit)]
+        struct RawInput
+        {
+            [FieldOffset(0)]
+            public RawInputHeader Header;
+            [FieldOffset(16)]
+            public RawInputHid Hid;
+        }
+
+        enum RawInputCommand
+        {
+            Input = 0x10000003,
+            Header = 0x10000005,
+        };
+        struct RawInputHeader
+        {
+            public RawInputType Type;
+            public Int32 Size;
+            public IntPtr Device;
+            public IntPtr wParam;
+        }
+
+        struct RawInputHid
+        {
+            public uint SizeHid;
+            public uint Count;
+            public IntPtr RawData;
+        }
+
+        /// <summary>
+        /// Values 0, 1, 2 must match the system's device type codes, so order matters.
+        /// </summary>
+        private enum RawInputType
+        {
+            Mouse,
+            Keyboard,
+            HID
+        }
+
+        public HIDButtonInput()
+        {
+        }
+
+        public void RegisterHIDInput(RawInputDevice[] rid)
+        {            
+            // The size argument is one element's size, not the array's; a null rid throws at
+            // rid.Length before the call.
+            bool success = RegisterRawInputDevices(rid, rid.Length, Marshal.SizeOf(typeof(RawInputDevice)));
+
+            if (!success)
+            {
+                // Read right after the failed call, before any other call can overwrite the error.
+                int lastError = Marshal.GetLastWin32Error();
+                throw new Win32Exception(lastError);
+            }
+        }
+
+        private byte[] getRawInput(IntPtr hRawInput)
+        {
+            int headerSize = Marshal.SizeOf(typeof(RawInputHeader));
+            int size = 0;
+
+            // Size query: a null buffer makes the call return 0 and write the needed byte count
+            // into size.
+            int result = GetRawInputData(hRawInput, RawInputCommand.Input, IntPtr.Zero, ref size, headerSize);
+
+            if (result == 0)
+            {
+                var reportBuffer = new byte[size];
+
+                result = GetRawInputData(hRawInput, RawInputCommand.Input, reportBuffer, ref size, headerSize);
+                // The call returns the bytes copied; any other count, including an error result,
+                // ends in the exception below.
+                if (result == size)
+                {
+                    return reportBuffer;
+                }
+            }
+
+            throw new Win32Exception(Marshal.GetLastWin32Error());
+        }
+
+        private DeviceInfo getInputUsage(IntPtr devHandle)
+        {
+            DeviceInfo di;
+
+            int dataSize = 0;
+            // Same two-call size pattern as getRawInput.
+            uint result = GetRawInputDeviceInfo(devHandle, RIDICommand.DeviceInfo, IntPtr.Zero, ref dataSize);
+
+            if (result == 0)
+            {
+                IntPtr buffer = Marshal.AllocCoTaskMem(dataSize);
+                try {
+                    result = GetRawInputDeviceInfo(devHandle, RIDICommand.DeviceInfo, buffer, ref dataSize);
+                    // Copied out before the finally frees the buffer, so di never points at freed
+                    // memory.
+                    di = (DeviceInfo)Marshal.PtrToStructure(buffer, typeof(DeviceInfo));
+                }finally {
+                    Marshal.FreeCoTaskMem(buffer);
+                }
+
+                // Keyboards and mice throw here because only the HID part of the union is mapped.
+                if (result == dataSize && di.Type == RawInputType.HID)
+                {
+                    return di;
+                }
+            }
+
+            throw new Win32Exception(Marshal.GetLastWin32Error());
+        }
+
+        private byte[] getInputPreparsedData(IntPtr devHandle)
+        {
+            int dataSize = 0;
+            // The preparsed data is opaque, its size varies by device, and it is meant for the
+            // HidP_ calls.
+            uint result = GetRawInputDeviceInfo(devHandle, RIDICommand.PreparsedData, IntPtr.Zero, ref dataSize);
+
+            if (result == 0)
+            {
+                byte[] input = new byte[dataSize];
+                result = GetRawInputDeviceInfo(devHandle, RIDICommand.PreparsedData, input, ref dataSize);
+
+                if (result > 0)
+                    return input;
+            }
+
+            throw new Win32Exception(Marshal.GetLastWin32Error());
+        }
+    }
+}
