@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 
@@ -87,12 +88,10 @@ namespace daldenia
             DeviceInfo     = 0x2000000b,
         }
 
-        [StructLayout(LayoutKind.Explicit)]
+        [StructLayout(LayoutKind.Sequential)]
         struct RawInput
         {
-            [FieldOffset(0)]
             public RawInputHeader Header;
-            [FieldOffset(16)]
             public RawInputHid Hid;
         }
 
@@ -142,6 +141,48 @@ namespace daldenia
                 int lastError = Marshal.GetLastWin32Error();
                 throw new Win32Exception(lastError);
             }
+        }
+
+        public RawInputData[] GetHIDInput(IntPtr hRawInput)
+        {
+            byte[] rawInput = getRawInput(hRawInput);
+            RawInput raw;
+            // Copied into a buffer of the struct's size, so nothing past rawInput's end is read.
+            IntPtr buffer = Marshal.AllocCoTaskMem(Math.Max(rawInput.Length, Marshal.SizeOf(typeof(RawInput))));
+            try {
+                Marshal.Copy(rawInput, 0, buffer, rawInput.Length);
+                raw = (RawInput)Marshal.PtrToStructure(buffer, typeof(RawInput));
+            }finally {
+                Marshal.FreeCoTaskMem(buffer);
+            }
+
+            DeviceInfo di = getInputUsage(raw.Header.Device);
+            byte[] preparsedData = getInputPreparsedData(raw.Header.Device);
+            // The reports start where RawData stands in the layout.
+            int reportOffset = Marshal.OffsetOf(typeof(RawInput), "Hid").ToInt32() + Marshal.OffsetOf(typeof(RawInputHid), "RawData").ToInt32();
+            int maxUsages = (int)HidP_MaxUsageListLength(HIDReportType.Input, 0x09, preparsedData);
+            var buttons = new List<RawInputData>();
+
+            for (int i = 0; i < raw.Hid.Count; i++)
+            {
+                var report = new byte[raw.Hid.SizeHid];
+                Array.Copy(rawInput, reportOffset + i * report.Length, report, 0, report.Length);
+                var usages = new UInt16[maxUsages];
+                int usageLength = maxUsages;
+                int status = HidP_GetUsages(HIDReportType.Input, 0x09, 0, usages, ref usageLength, preparsedData, report, report.Length);
+
+                if ((uint)status != HIDP_STATUS_SUCCESS)
+                {
+                    throw new Win32Exception(status);
+                }
+
+                for (int u = 0; u < usageLength; u++)
+                {
+                    buttons.Add(new RawInputData { UsagePage = di.HIDInfo.UsagePage, Usage = di.HIDInfo.Usage, Button = usages[u], Report = report });
+                }
+            }
+
+            return buttons.ToArray();
         }
 
         private byte[] getRawInput(IntPtr hRawInput)
