@@ -215,13 +215,14 @@ namespace daldenia
             DeviceInfo di;
 
             int dataSize = 0;
-            // Same two-call size pattern as getRawInput.
+            // Same two-call size pattern as getRawInput; the call wants that size in the buffer's Size first.
             uint result = GetRawInputDeviceInfo(devHandle, RIDICommand.DeviceInfo, IntPtr.Zero, ref dataSize);
 
             if (result == 0)
             {
                 IntPtr buffer = Marshal.AllocCoTaskMem(dataSize);
                 try {
+                    Marshal.WriteInt32(buffer, dataSize);
                     result = GetRawInputDeviceInfo(devHandle, RIDICommand.DeviceInfo, buffer, ref dataSize);
                     // Copied out before the finally frees the buffer, so di never points at freed
                     // memory.
@@ -252,7 +253,7 @@ namespace daldenia
                 byte[] input = new byte[dataSize];
                 result = GetRawInputDeviceInfo(devHandle, RIDICommand.PreparsedData, input, ref dataSize);
 
-                if (result > 0)
+                if ((int)result > 0)
                     return input;
             }
 

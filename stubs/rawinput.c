@@ -125,7 +125,8 @@ uint32_t GetRawInputDeviceInfo(void *handle, uint32_t command, void *data, uint3
         return fail(ERROR_INVALID_HANDLE);
     if (command == RIDI_PREPARSEDDATA)
         return copyOut(data, dataSize, &device->buttons, sizeof(PREPARSED));
-    if (command != RIDI_DEVICEINFO)
+    /* The caller sets the buffer's cbSize to sizeof(RID_DEVICE_INFO) first. */
+    if (command != RIDI_DEVICEINFO || (data && *(uint32_t *)data != sizeof(RID_DEVICE_INFO)))
         return fail(ERROR_INVALID_PARAMETER);
     RID_DEVICE_INFO info = { sizeof(RID_DEVICE_INFO), RIM_TYPEHID };
     info.usUsagePage = device->usagePage;
