@@ -138,8 +138,7 @@ namespace daldenia
             if (!success)
             {
                 // Read right after the failed call, before any other call can overwrite the error.
-                int lastError = Marshal.GetLastWin32Error();
-                throw new Win32Exception(lastError);
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             }
         }
 
