@@ -41,10 +41,10 @@ namespace daldenia
 
         private struct HIDUsage
         {
-            public HIDUsage(UInt16 up, UInt16 u)
+            public HIDUsage(UInt16 usagePage, UInt16 usage)
             {
-                UsagePage = up;
-                Usage = u;
+                UsagePage = usagePage;
+                Usage = usage;
             }
             public UInt16 UsagePage;
             public UInt16 Usage;
@@ -249,11 +249,11 @@ namespace daldenia
 
             if (result == 0)
             {
-                byte[] input = new byte[dataSize];
-                result = GetRawInputDeviceInfo(devHandle, RIDICommand.PreparsedData, input, ref dataSize);
+                byte[] preparsedData = new byte[dataSize];
+                result = GetRawInputDeviceInfo(devHandle, RIDICommand.PreparsedData, preparsedData, ref dataSize);
 
                 if ((int)result > 0)
-                    return input;
+                    return preparsedData;
             }
 
             throw new Win32Exception(Marshal.GetLastWin32Error());
